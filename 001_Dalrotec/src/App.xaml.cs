@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using Dalrotec.Core;
@@ -308,8 +309,8 @@ public partial class App : Application
     /// </summary>
     internal async Task InstallUpdateAsync(UpdateInfo info)
     {
-        _main?.Notice("Downloading the update…", persist: true);
-        var progress = new Progress<double>(p => _main?.Notice($"Downloading the update… {(int)(p * 100)}%", persist: true));
+        _main?.Notice("Downloading the update…", sticky: true);
+        var progress = new Progress<double>(p => _main?.Notice($"Downloading the update… {(int)(p * 100)}%", sticky: true));
         // When the update fails, the download page opens so the user can still install by hand.
         if (!await Updater.DownloadAndInstallAsync(info, progress))
         {

@@ -149,7 +149,7 @@ internal static class Ui
     /// <summary>Display name for a dictation mode.</summary>
     public static string ModeLabel(OutputMode mode) => mode switch
     {
-        OutputMode.Polished => "Polished",
+        OutputMode.Enhance => "Polished",
         _ => "Translated",
     };
 }

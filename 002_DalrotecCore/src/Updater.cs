@@ -10,8 +10,7 @@ public sealed record UpdateInfo(string Version, string Url, string? Notes);
 
 public static class UpdateChecker
 {
-    private const string VersionUrl =
-        "https://backend.example/storage/v1/object/public/releases/version.json";
+    private static string VersionUrl => AuthStore.Url + "/storage/v1/object/public/releases/version.json";
 
     public enum Result
     {

@@ -383,13 +383,13 @@ public partial class OverlayWindow
     private void Enhance_Click(object sender, RoutedEventArgs e)
     {
         CloseMenus();
-        _dictation.Toggle(OutputMode.PersianRefined, fromPillButton: true);
+        _dictation.Toggle(OutputMode.Enhance, autoPaste: true);
     }
 
     private void Mic_Click(object sender, RoutedEventArgs e)
     {
         CloseMenus();
-        _dictation.Toggle(OutputMode.EnglishTranslation, fromPillButton: true);
+        _dictation.Toggle(OutputMode.Translate, autoPaste: true);
     }
 
     private void CloseMenus()

@@ -287,7 +287,7 @@ public partial class HomeView : UserControl
 
     private void Update_Click(object sender, RoutedEventArgs e)
     {
-        if (UpdateChecker.Available is { } info) App.Current.OfferUpdate(info, fromPrompt: true);
+        if (UpdateChecker.Available is { } info) App.Current.OfferUpdate(info, userInitiated: true);
     }
 
     private void MicSettings_Click(object sender, RoutedEventArgs e) =>
@@ -299,8 +299,8 @@ public partial class HomeView : UserControl
         SetupCard.Visibility = Visibility.Collapsed;
     }
 
-    private void Translate_Click(object sender, RoutedEventArgs e) => App.Current.Dictation.Start(OutputMode.Translate);
-    private void Enhance_Click(object sender, RoutedEventArgs e) => App.Current.Dictation.Start(OutputMode.Enhance);
+    private void Translate_Click(object sender, RoutedEventArgs e) => App.Current.Dictation.Start(OutputMode.Translate, autoPaste: false);
+    private void Enhance_Click(object sender, RoutedEventArgs e) => App.Current.Dictation.Start(OutputMode.Enhance, autoPaste: false);
     private void Cancel_Click(object sender, RoutedEventArgs e) => App.Current.Dictation.Cancel();
     private void Done_Click(object sender, RoutedEventArgs e) => App.Current.Dictation.StopAndTranslate();
 

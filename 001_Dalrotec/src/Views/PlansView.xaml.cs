@@ -90,7 +90,7 @@ public partial class PlansView : UserControl
         var button = new Button { Content = "Order on Instagram" };
         button.SetResourceReference(FrameworkElement.StyleProperty, highlighted ? "PrimaryButton" : "SecondaryButton");
         // Every pack opens the same page; the order itself is placed there, not in the app.
-        button.Click += (_, _) => WindowsIntegration.OpenUrl("https://www.instagram.com/example_account");
+        button.Click += (_, _) => WindowsIntegration.OpenUrl(Supabase.OrderInstagram);
         stack.Children.Add(button);
 
         return column;

@@ -229,7 +229,7 @@ public partial class SettingsView : UserControl
             // Available without Info falls through to the failure message rather than offering an
             // empty update.
             case UpdateChecker.Result.Available when outcome.Info != null:
-                App.Current.OfferUpdate(outcome.Info, manual: true);
+                App.Current.OfferUpdate(outcome.Info, userInitiated: true);
                 break;
 
             case UpdateChecker.Result.UpToDate:
