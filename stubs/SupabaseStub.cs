@@ -283,7 +283,7 @@ public sealed class SupabaseStub : IDisposable
         var seconds = WavSeconds(Convert.FromBase64String(Text(input, "audio")));
         if (seconds is null)
         {
-            Write(response, 400, new { error = new { message = "The audio is not a WAV recording." } });
+            Write(response, 400, new { error = new { message = "The audio is not a WAV recording." }, usage = Usage(account) });
             return;
         }
 
