@@ -69,7 +69,7 @@ public static class AuthStore
 
     public static async Task SignInAsync(string email, string password)
     {
-        var body = await PostAsync("token?grant_type=password", new { email, password }).ConfigureAwait(false);
+        var body = await CallAsync("token?grant_type=password", Supabase.AnonKey, new { email, password }).ConfigureAwait(false);
         Adopt(ReadSession(body, email));
     }
 
@@ -79,7 +79,7 @@ public static class AuthStore
     /// </summary>
     public static async Task<bool> SignUpAsync(string email, string password)
     {
-        var body = await PostAsync("signup", new { email, password }).ConfigureAwait(false);
+        var body = await CallAsync("signup", Supabase.AnonKey, new { email, password }).ConfigureAwait(false);
         if (Json.NonEmpty(body, "access_token") is null)
         {
             return true;
@@ -112,7 +112,7 @@ public static class AuthStore
 
         try
         {
-            var user = await GetUserAsync(access).ConfigureAwait(false);
+            var user = await CallAsync("user", access).ConfigureAwait(false);
             var expiresIn = long.TryParse(values["expires_in"], out var seconds) ? seconds : 3600;
             Adopt(new Session(
                 Json.NonEmpty(user, "email") ?? "",
@@ -149,8 +149,9 @@ public static class AuthStore
             JsonElement body;
             try
             {
-                body = await PostAsync(
+                body = await CallAsync(
                     "token?grant_type=refresh_token",
+                    Supabase.AnonKey,
                     new { refresh_token = session.RefreshToken }
                 ).ConfigureAwait(false);
             }
@@ -212,32 +213,19 @@ public static class AuthStore
             DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expiresIn);
     }
 
-    private static async Task<JsonElement> GetUserAsync(string accessToken)
-    {
-        Http.Response response;
-        try
-        {
-            response = await Http.RequestAsync(Url + "/auth/v1/user", headers: Http.SupabaseHeaders(accessToken))
-                .ConfigureAwait(false);
-        }
-        catch
-        {
-            throw new InvalidOperationException(ConnectionError);
-        }
-
-        return Answer(response);
-    }
-
-    private static async Task<JsonElement> PostAsync(string path, object payload)
+    /// <summary>
+    /// An auth API call: a GET without a payload, a POST with one.
+    /// </summary>
+    private static async Task<JsonElement> CallAsync(string path, string token, object? payload = null)
     {
         Http.Response response;
         try
         {
             response = await Http.RequestAsync(
                 Url + "/auth/v1/" + path,
-                HttpMethod.Post,
-                Http.SupabaseHeaders(Supabase.AnonKey),
-                JsonSerializer.Serialize(payload)
+                payload is null ? HttpMethod.Get : HttpMethod.Post,
+                Http.SupabaseHeaders(token),
+                payload is null ? null : JsonSerializer.Serialize(payload)
             ).ConfigureAwait(false);
         }
         catch
