@@ -58,7 +58,8 @@ internal static class Ui
     {
         static string Trim(string s) => s.EndsWith(".0") ? s[..^2] : s;
 
-        if (value >= 1_000_000)
+        // From 999,950 on, the K form would round to "1000K", so those read as "1M".
+        if (value >= 999_950)
         {
             return Trim((value / 1_000_000d).ToString("0.0", CultureInfo.InvariantCulture)) + "M";
         }

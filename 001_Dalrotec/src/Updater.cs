@@ -32,6 +32,10 @@ internal static class Updater
             {
                 throw new InvalidDataException("The downloaded file is not a Windows program.");
             }
+            if (!info.Matches(download))
+            {
+                throw new InvalidDataException("The downloaded file is not the one version.json names by its SHA-256.");
+            }
 
             try
             {

@@ -1,12 +1,30 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace Dalrotec.Core;
 
-public sealed record UpdateInfo(string Version, string Url, string? Notes);
+public sealed record UpdateInfo(string Version, string Url, string? Notes, string? Sha256)
+{
+    /// <summary>
+    /// True only when the file's SHA-256 is the one version.json publishes (hex, any case), so a
+    /// file swapped or damaged on its way from Url is never installed. An entry without one
+    /// matches no file.
+    /// </summary>
+    public bool Matches(string path)
+    {
+        if (Sha256 is null)
+        {
+            return false;
+        }
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexString(SHA256.HashData(stream)).Equals(Sha256, StringComparison.OrdinalIgnoreCase);
+    }
+}
 
 public static class UpdateChecker
 {
@@ -53,6 +71,7 @@ public static class UpdateChecker
             }
 
             var notes = Json.NonEmpty(entry.Value, "notes");
+            var sha256 = Json.NonEmpty(entry.Value, "sha256");
 
             // Only recorded once a usable entry is read, so failed or empty checks do not push
             // back the next attempt.
@@ -60,7 +79,7 @@ public static class UpdateChecker
 
             if (IsNewer(version, currentVersion))
             {
-                var info = new UpdateInfo(version, url, notes);
+                var info = new UpdateInfo(version, url, notes, sha256);
                 Available = info;
                 AvailableChanged?.Invoke();
                 return new Outcome(Result.Available, info);

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using Dalrotec.Core;
 
@@ -5,10 +6,10 @@ namespace Dalrotec.Tests;
 
 public class UpdateTests
 {
-    private static void Publish(string version) =>
+    private static void Publish(string version, string? sha256 = null) =>
         File.WriteAllText(Path.Combine(Backend.Releases, "version.json"), JsonSerializer.Serialize(new
         {
-            windows = new { version, url = Backend.Stub.Url + "/storage/v1/object/public/releases/Dalrotec.exe", notes = "Faster paste." },
+            windows = new { version, url = Backend.Stub.Url + "/storage/v1/object/public/releases/Dalrotec.exe", notes = "Faster paste.", sha256 },
             macos = new { version = "99.0.0", url = "elsewhere" },
         }));
 
@@ -42,19 +43,26 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task The_update_download_writes_the_file_and_reports_progress_up_to_one()
+    public async Task The_update_download_writes_the_file_reports_progress_up_to_one_and_matches_only_its_published_hash()
     {
         var exe = new byte[300_000];
         new Random(7).NextBytes(exe);
         File.WriteAllBytes(Path.Combine(Backend.Releases, "Dalrotec.exe"), exe);
+        Publish("9.0.0", Convert.ToHexString(SHA256.HashData(exe)).ToLowerInvariant());
+        var info = (await UpdateChecker.CheckAsync("1.0.0")).Info!;
         var target = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Dalrotec-update.tmp");
         var progress = new Reports();
 
-        await Http.DownloadAsync(Backend.Stub.Url + "/storage/v1/object/public/releases/Dalrotec.exe", target, progress);
+        await Http.DownloadAsync(info.Url, target, progress);
 
         Assert.Equal(exe, File.ReadAllBytes(target));
         Assert.Equal(1, progress.Values[^1]);
         Assert.Equal(progress.Values.Order(), progress.Values);
+        Assert.True(info.Matches(target));
+        Assert.False((info with { Sha256 = null }).Matches(target));
+        exe[1000] ^= 1;
+        File.WriteAllBytes(target, exe);
+        Assert.False(info.Matches(target));
 
         await Assert.ThrowsAsync<HttpRequestException>(() =>
             Http.DownloadAsync(Backend.Stub.Url + "/storage/v1/object/public/releases/missing.exe", target, progress));

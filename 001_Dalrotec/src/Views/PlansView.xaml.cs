@@ -14,8 +14,10 @@ public partial class PlansView : UserControl
         _close = close;
         InitializeComponent();
         // Updates run through Ui.Run, so a change raised from any thread reaches these controls on
-        // the UI thread.
-        PlanStore.Changed += () => Ui.Run(Refresh);
+        // the UI thread. Each open makes a new view, so the handler goes when the sheet drops it.
+        Action changed = () => Ui.Run(Refresh);
+        PlanStore.Changed += changed;
+        Unloaded += (_, _) => PlanStore.Changed -= changed;
         // Not awaited: the view draws from the cached Info now and redraws when Changed fires.
         PlanStore.RefreshAsync();
         Refresh();
