@@ -34,7 +34,7 @@ internal static class Paster
         }
 
         // Ctrl down, V down, V up, Ctrl up
-        var inputs = new[] { Key(0x11, false), Key(0x56, false), Key(0x56, true), Key(0x11, true) };
+        var inputs = new[] { Key(Native.VK_CONTROL, false), Key(0x56, false), Key(0x56, true), Key(Native.VK_CONTROL, true) };
         uint sent = Native.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Native.INPUT>());
         // SendInput returns how many events it inserted; anything short of all four counts as a
         // failed paste.
